@@ -29,12 +29,19 @@ namespace Vega.Client.Installer
         }
         private async void Install()
         {
-            CloseVegaProcesses();
-            await DownloadUpdate();
-            RegisterOrUpdateApplication("Reparto IT Client", latestVersion.ToString(), "Dravavia", @"C:\Program Files\Reparto IT Client", $@"C:\Program Files\Reparto IT Client\{AppDomain.CurrentDomain.FriendlyName}.exe", "uninstall");
-            await EnsureDotNet6DesktopRuntimeInstalled();
-            StartClient();
-            System.Windows.Application.Current.Shutdown();
+            try
+            {
+                CloseVegaProcesses();
+                await DownloadUpdate();
+                RegisterOrUpdateApplication("Reparto IT Client", latestVersion.ToString(), "Dravavia", @"C:\Program Files\Reparto IT Client", $@"C:\Program Files\Reparto IT Client\{AppDomain.CurrentDomain.FriendlyName}.exe", "uninstall");
+                await EnsureDotNet6DesktopRuntimeInstalled();
+                StartClient();
+                System.Windows.Application.Current.Shutdown();
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show("L'installazione è fallita: " + ex.Message);
+            }
         }
 
         private void StartClient()
@@ -80,6 +87,7 @@ namespace Vega.Client.Installer
                 }
                 else
                 {
+                    latestVersion = oldVersion;
                     labelMessage.Content = $"Nessun aggiornamento disponibile. \n Versione attuale: {oldVersion}";
                 }
             }
@@ -189,14 +197,12 @@ namespace Vega.Client.Installer
 
         private async Task EnsureDotNet6DesktopRuntimeInstalled()
         {
-            string registryKeyPath = @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\";
-            string registryValueName = "Install";
-            string registryReleaseValueName = "Release";
-            int targetRelease = 528040;
+            string registryKeyPath = @"SOFTWARE\dotnet\Setup\InstalledVersions\x64\sharedfx\Microsoft.WindowsDesktop.App";
+            string targetVersion = "6.";
 
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(registryKeyPath))
+            using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(registryKeyPath))
             {
-                if (key != null && key.GetValue(registryValueName) != null && (int)key.GetValue(registryValueName) == 1 && (int)key.GetValue(registryReleaseValueName) >= targetRelease)
+                if (key != null && key.GetValueNames().Any(v => v.StartsWith(targetVersion)))
                 {
                     labelMessage.Content = ".NET 6 Desktop Runtime è già installato.";
                     return;
@@ -221,7 +227,7 @@ namespace Vega.Client.Installer
             installerProcess.StartInfo.UseShellExecute = false;
             installerProcess.StartInfo.CreateNoWindow = true;
             installerProcess.Start();
-            installerProcess.WaitForExit();
+            await installerProcess.WaitForExitAsync();
             if (installerProcess.ExitCode == 0)
             {
                 labelMessage.Content = ".NET 6 Desktop Runtime è stato installato con successo.";
