@@ -266,7 +266,7 @@ namespace Vega.Client.Installer
                         if (totalBytes.HasValue)
                         {
                             double progress = (double)totalBytesRead / totalBytes.Value * 100;
-                            reportProgress(progress); // Ora solo riporta la percentuale
+                            reportProgress(progress);
                         }
                     }
                 }
