@@ -33,7 +33,7 @@ namespace Vega.Client.Installer
             {
                 CloseVegaProcesses();
                 await DownloadUpdate();
-                RegisterOrUpdateApplication("Reparto IT Client", latestVersion.ToString(), "Dravavia", @"C:\Program Files\Reparto IT Client", $@"C:\Program Files\Reparto IT Client\{AppDomain.CurrentDomain.FriendlyName}.exe", "uninstall");
+                RegisterOrUpdateApplication("Reparto IT Client", latestVersion.ToString(), "Dravavia", destinationPath, $@"{destinationPath}\{AppDomain.CurrentDomain.FriendlyName}.exe", "uninstall");
                 await EnsureDotNet6DesktopRuntimeInstalled();
                 StartClient();
                 System.Windows.Application.Current.Shutdown();
